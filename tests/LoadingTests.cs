@@ -50,10 +50,9 @@ public class LoadingTests : ModTest
     }
 
     [Fact]
-    public void ResetAllRestoresEveryDefaultAndWritesTheFileWithoutTouchingAutosave()
+    public void ResetAllRestoresEveryDefaultWritesTheFileAndKeepsAutosave()
     {
         ConfigFile config = game.Mod.GetComponent<Plugin>().Config;
-        config.SaveOnConfigSet = false;
         Plugin.Enabled.Value = false;
         Plugin.Position.Value = ListPosition.BottomCenter;
         Plugin.Scale.Value = 2f;
@@ -63,7 +62,7 @@ public class LoadingTests : ModTest
         Click("Reset all");
 
         Assert.All(config, setting => Assert.Equal(setting.Value.DefaultValue, setting.Value.BoxedValue));
-        Assert.False(config.SaveOnConfigSet);
+        Assert.True(config.SaveOnConfigSet);
         string file = File.ReadAllText(config.ConfigFilePath);
         Assert.Contains("Enabled = true", file);
         Assert.Contains("Preset = MiddleLeft", file);
@@ -81,7 +80,7 @@ public class LoadingTests : ModTest
     }
 
     [Fact]
-    public void UnloadedModLeavesPickupsToTheDefaultHud()
+    public void UnloadedModLeavesPickupsToTheDefaultHudAndUnhooksTheQueue()
     {
         Object.Destroy(game.Mod);
         Game.PickUp(game.Player, game.Items[0]);
@@ -89,5 +88,7 @@ public class LoadingTests : ModTest
         Assert.Single(Game.Queue(game.Player).notifications);
         Assert.Null(PickupListUI.Instance);
         Assert.Empty(Resources.FindObjectsOfTypeAll<PickupListUI>());
+        HarmonyLib.Patches hook = HarmonyLib.Harmony.GetPatchInfo(typeof(RoR2.CharacterMasterNotificationQueue).GetMethod("PushNotification"));
+        Assert.True(hook == null || hook.Prefixes.Count == 0);
     }
 }

@@ -19,13 +19,11 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
 
         public BepInPlugin(string GUID, string Name, string Version)
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = new Version(Version);
         }
     }
 
@@ -34,14 +32,8 @@ namespace BepInEx
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
 
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
-
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
-        }
+        // The host loads the options-menu stand-in with the mod, so the dependency is always there.
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags) { }
     }
 
     public static class Paths

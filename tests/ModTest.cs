@@ -29,6 +29,7 @@ public abstract class ModTest : IDisposable
 
     public void Dispose()
     {
+        // A new game destroys what this one left: the mod, its list and, through OnDestroy, its hook.
         new Game();
         if (Directory.Exists(ConfigFolder)) Directory.Delete(ConfigFolder, true);
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -32,8 +33,8 @@ public class PickupListUI : MonoBehaviour
 
     private RectTransform root;
     private TMP_FontAsset font;
-    private readonly System.Collections.Generic.Queue<PickupData> waiting = new System.Collections.Generic.Queue<PickupData>();
-    private readonly System.Collections.Generic.List<Entry> active = new System.Collections.Generic.List<Entry>();
+    private readonly Queue<PickupData> waiting = new Queue<PickupData>();
+    private readonly List<Entry> active = new List<Entry>();
     private float spawnTimer;
     private bool errorLogged;
 

@@ -32,7 +32,7 @@ namespace ItemPickupList
         public static ConfigEntry<KeyboardShortcut> TestKey;
 
         internal static BepInEx.Logging.ManualLogSource Log;
-        HarmonyLib.Harmony harmony;
+        Harmony harmony;
         Texture2D modIconTexture;
         Sprite modIconSprite;
         static FieldInfo notificationDataField;

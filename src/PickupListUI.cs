@@ -198,10 +198,10 @@ public class PickupListUI : MonoBehaviour
 
             e.Rt.anchorMax = e.Rt.anchorMin = e.Rt.pivot = entryAnchor;
             float p = Mathf.Clamp01(e.Age / SlideTime);
-            // Ease-out curve: at p = 0.5, gp = 0.75, so most of the slide happens early.
-            float gp = 1f - (1f - p) * (1f - p);
+            // Ease-out curve: at p = 0.5, eased = 0.75, so most of the slide happens early.
+            float eased = 1f - (1f - p) * (1f - p);
             // Slide in horizontally from beyond the anchored screen edge.
-            float lx = ox * Mathf.Lerp(410f, 0f, gp);
+            float lx = ox * Mathf.Lerp(410f, 0f, eased);
             e.Rt.anchoredPosition = new Vector2(lx, e.CurY);
 
             float fadeIn = Mathf.Clamp01(e.Age / SlideTime);
